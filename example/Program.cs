@@ -2,7 +2,6 @@
 // for each line of standard input (see README.md).
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using AlwaysSprintMod;
