@@ -248,8 +248,7 @@ namespace AlwaysSprintMod
                     // Verify the gun belongs to the local player (if owner field is known)
                     if (_gunOwnerField != null)
                     {
-                        object ownerVal = _gunOwnerField.GetValue(gun);
-                        Player gunPlayer = ownerVal as Player;
+                        Player gunPlayer = _gunOwnerField.GetValue(gun) as Player;
                         // A gun whose owner is null, or not a Player, is still checked. Only guns
                         // owned by a different player are skipped.
                         if (gunPlayer != null && gunPlayer != localPlayer) continue;
